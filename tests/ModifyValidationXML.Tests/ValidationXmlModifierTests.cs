@@ -68,12 +68,13 @@ namespace ModifyValidationXML.Tests
 		{
 			string sClassesDir = Path.Combine(sRoot, "classes");
 			string sSettingsFile = Path.Combine(Directory.CreateDirectory(Path.Combine(sClassesDir, "com", "solralio", "rfid", "wms4000", "resources")).FullName, "WMS4000Settings.properties");
-			File.WriteAllText(sSettingsFile, "SERVER=localhost\n");
+			string sOriginal = "SERVER=localhost\n";
+			File.WriteAllText(sSettingsFile, sOriginal);
 			using (RegistryKey oKey = Registry.LocalMachine.CreateSubKey("SOFTWARE\\DORVODOR Global\\DORVODOR RFID 2.0\\JAVAWEB"))
 				oKey.SetValue("classesdir", sClassesDir);
 
 			Assert.Null(RunMain(InstallerArgs("1", "0", "217053")));
-			string sExpected = "SERVER=localhost\n\n#events downloading size\nEVENTS_CHUNK_SIZE=100\n".Replace("\n", Environment.NewLine);
+			string sExpected = sOriginal + Environment.NewLine + "#events downloading size" + Environment.NewLine + "EVENTS_CHUNK_SIZE=100" + Environment.NewLine;
 			Assert.Equal(sExpected, File.ReadAllText(sSettingsFile));
 
 			Assert.Null(RunMain(InstallerArgs("1", "0", "217053")));
