@@ -107,11 +107,11 @@ namespace ModifyValidationXML
 				{
 					bool bEventChunkSizePresent = false;
 					StreamReader oSettingsFileReader = new StreamReader(sSettingsFile);
-					string sSettingsLin = "";
-					while(sSettingsLin != null)
+					string sSettingsLine = "";
+					while(sSettingsLine != null)
 					{
-						sSettingsLin = oSettingsFileReader.ReadLine();
-						if(sSettingsLin != null && sSettingsLin.Trim().StartsWith("EVENTS_CHUNK_SIZE="))
+						sSettingsLine = oSettingsFileReader.ReadLine();
+						if(sSettingsLine != null && sSettingsLine.Trim().StartsWith("EVENTS_CHUNK_SIZE="))
 						{
 							bEventChunkSizePresent = true;
 						}
