@@ -186,7 +186,7 @@ namespace ModifyValidationXML
 						// Set the filter to advanced type
 						XmlDocument oProducerConfigXml = new XmlDocument();
 						oProducerConfigXml.XmlResolver = null;
-						oProducerConfigXml.LoadXml(((XmlNode)(nInitialParameter.Attributes[1])).Value);
+						oProducerConfigXml.LoadXml(nInitialParameter.Attributes[1].Value);
 						XmlNode nAggregateFilter = oProducerConfigXml.SelectSingleNode("//builder-producer-config/aggregate-filter/type");
 						nAggregateFilter.InnerText = "Advanced";
 
@@ -252,7 +252,7 @@ namespace ModifyValidationXML
 							nlAdvancedFilter[0].AppendChild(oAdvancedFilterNode4);
 						}
 						// Update xml
-						((XmlNode)(nInitialParameter.Attributes[1])).Value = oProducerConfigXml.InnerXml;
+						nInitialParameter.Attributes[1].Value = oProducerConfigXml.InnerXml;
 						
 						oValidationXml.Save(sValidationXmlFile);	
 					}
