@@ -59,14 +59,11 @@ namespace ModifyValidationXML
 		/// </summary>
 		private string GetJavaClassDirPathFromRegistry()
 		{
-			string sClassesDirPath = null;
 			try
 			{
 				// Retrieve Classes Registry path
-				RegistryKey oKey = Registry.LocalMachine;
-				RegistryKey oSoftwareKey = oKey.OpenSubKey("SOFTWARE\\DORVODOR Global\\DORVODOR RFID 2.0\\JAVAWEB\\");
-                sClassesDirPath = oSoftwareKey.GetValue("classesdir").ToString();
-				return sClassesDirPath;
+				RegistryKey oSoftwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DORVODOR Global\\DORVODOR RFID 2.0\\JAVAWEB\\");
+				return oSoftwareKey.GetValue("classesdir").ToString();
 			}
 			catch(Exception)
 			{
