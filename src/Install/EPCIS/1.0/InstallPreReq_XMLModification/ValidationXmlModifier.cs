@@ -62,8 +62,8 @@ namespace ModifyValidationXML
 			try
 			{
 				// Retrieve Classes Registry path
-				RegistryKey oSoftwareKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DORVODOR Global\\DORVODOR RFID 2.0\\JAVAWEB\\");
-				return oSoftwareKey.GetValue("classesdir").ToString();
+				RegistryKey oJavaWebKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DORVODOR Global\\DORVODOR RFID 2.0\\JAVAWEB\\");
+				return oJavaWebKey.GetValue("classesdir").ToString();
 			}
 			catch(Exception)
 			{
@@ -184,8 +184,8 @@ namespace ModifyValidationXML
 						XmlDocument oProducerConfigXml = new XmlDocument();
 						oProducerConfigXml.XmlResolver = null;
 						oProducerConfigXml.LoadXml(nInitialParameter.Attributes[1].Value);
-						XmlNode nAggregateFilter = oProducerConfigXml.SelectSingleNode("//builder-producer-config/aggregate-filter/type");
-						nAggregateFilter.InnerText = "Advanced";
+						XmlNode nAggregateFilterType = oProducerConfigXml.SelectSingleNode("//builder-producer-config/aggregate-filter/type");
+						nAggregateFilterType.InnerText = "Advanced";
 
 						// Get the 'EPC' type advanced filters
 						XmlNodeList nlAdvancedFilter = oProducerConfigXml.GetElementsByTagName("advanced-filters");
