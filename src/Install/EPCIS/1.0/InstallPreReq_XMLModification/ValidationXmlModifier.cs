@@ -232,21 +232,21 @@ namespace ModifyValidationXML
 						}
 						if(bSGTIN96Patt)
 						{
-							XmlNode oAdvancedFilterNode2 = oAdvancedFilterNode.Clone();
-							oAdvancedFilterNode2.InnerText = "urn:epc:pat:sgtin-96:*.*.*.*";
-							nlAdvancedFilter[0].AppendChild(oAdvancedFilterNode2);
+							XmlNode oSGTIN96FilterNode = oAdvancedFilterNode.Clone();
+							oSGTIN96FilterNode.InnerText = "urn:epc:pat:sgtin-96:*.*.*.*";
+							nlAdvancedFilter[0].AppendChild(oSGTIN96FilterNode);
 						}
 						if(bSSCC64Patt)
 						{
-							XmlNode oAdvancedFilterNode3 = oAdvancedFilterNode.Clone();
-							oAdvancedFilterNode3.InnerText = "urn:epc:pat:sscc-64:*.*.*";
-							nlAdvancedFilter[0].AppendChild(oAdvancedFilterNode3);
+							XmlNode oSSCC64FilterNode = oAdvancedFilterNode.Clone();
+							oSSCC64FilterNode.InnerText = "urn:epc:pat:sscc-64:*.*.*";
+							nlAdvancedFilter[0].AppendChild(oSSCC64FilterNode);
 						}
 						if(bSSCC96Patt)
 						{
-							XmlNode oAdvancedFilterNode4 = oAdvancedFilterNode.Clone();
-							oAdvancedFilterNode4.InnerText = "urn:epc:pat:sscc-96:*.*.*";
-							nlAdvancedFilter[0].AppendChild(oAdvancedFilterNode4);
+							XmlNode oSSCC96FilterNode = oAdvancedFilterNode.Clone();
+							oSSCC96FilterNode.InnerText = "urn:epc:pat:sscc-96:*.*.*";
+							nlAdvancedFilter[0].AppendChild(oSSCC96FilterNode);
 						}
 						// Update xml
 						nInitialParameter.Attributes[1].Value = oProducerConfigXml.InnerXml;
